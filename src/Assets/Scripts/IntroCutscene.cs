@@ -433,6 +433,12 @@ public partial class IntroCutscene : MonoBehaviour
         camLook = MenuLookTarget(basePos);
     }
 
+    // Базовая точка меню: направление стартовой точки катсцены на дистанции menuCameraDistance от центра Земли
+    Vector3 MenuCameraBase()
+    {
+        return CutsceneCamStart.normalized * menuCameraDistance;
+    }
+
     // Точка взгляда, смещённая так, чтобы центр Земли стоял на `menuEarthScreenX`
     Vector3 MenuLookTarget(Vector3 from)
     {

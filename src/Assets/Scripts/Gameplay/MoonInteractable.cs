@@ -17,7 +17,7 @@ namespace MissionMoon.Gameplay
 
         public void SetDepletedVisual()
         {
-            bool visible = interaction != MoonInteraction.Harvest || remaining > 0;
+            bool visible = interaction != MoonInteraction.Ore || remaining > 0;
             foreach (var rendererComponent in GetComponentsInChildren<Renderer>(true))
                 rendererComponent.enabled = visible;
             foreach (var collider in GetComponentsInChildren<Collider>(true))

@@ -79,7 +79,7 @@ namespace MissionMoon.Gameplay
             var ids = new HashSet<string>();
             foreach (var node in GetComponentsInChildren<MoonInteractable>(true))
             {
-                if (node.interaction != MoonInteraction.ResourceNode) continue;
+                if (node.interaction != MoonInteraction.Ore) continue;
                 if (string.IsNullOrEmpty(node.persistentId) || !ids.Add(node.persistentId))
                 {
                     Debug.LogError("Moon Gameplay: ore IDs must be unique. Invalid object: " + node.name, node);
@@ -179,7 +179,7 @@ namespace MissionMoon.Gameplay
             if (target != currentTarget) { currentTarget = target; ResetMining(); }
             if (currentTarget == null) { InteractionHint = ""; return; }
 
-            if (currentTarget.interaction == MoonInteraction.ResourceNode)
+            if (currentTarget.interaction == MoonInteraction.Ore)
             {
                 int requiredDrill = MoonCatalog.RequiredDrill(currentTarget.resource);
                 if (State.progress.drillLevel < requiredDrill)
