@@ -98,6 +98,8 @@ public static class Player
             s.AppendLine($"camera {camera.transform.position} yaw {angles.y:0} pitch {(angles.x > 180f ? angles.x - 360f : angles.x):0} far {camera.farClipPlane:0.#}"
                 + (RenderSettings.fog ? $" fog {RenderSettings.fogStartDistance:0.#}-{RenderSettings.fogEndDistance:0.#} m" : " no fog"));
         }
+        var selected = UnityEngine.EventSystems.EventSystem.current != null ? UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject : null;
+        if (selected != null) s.Append("selected ").AppendLine(selected.name);
         foreach (var item in GUI.Drawn)
         {
             if (item.texture != null && item.rect.width >= UnityEngine.Screen.width && item.rect.height >= UnityEngine.Screen.height && item.color.a > .001f)

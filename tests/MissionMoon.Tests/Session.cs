@@ -15,15 +15,14 @@ namespace MissionMoon.Tests
         public readonly string Data;
         readonly bool ownsData;
 
-        public Session(string scene, string data = null, Action prepare = null)
+        public Session(string scene, string data = null, bool keepData = false)
         {
-            ownsData = data == null;
+            ownsData = !keepData;
             Data = data ?? Path.Combine(Path.GetTempPath(), "mission-moon-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Data);
             Host.Reset(Data);
             Scenes.IntroDetail = IntroCutscene.DetailLevel.Low;
             Scenes.Register();
-            prepare?.Invoke();
             Host.Start(scene);
             Host.Frame();
         }
@@ -45,6 +44,24 @@ namespace MissionMoon.Tests
         }
 
         public string SavePath => Path.Combine(Data, "MissionMoon_Gameplay_v1.json");
+        public MissionMoon.Gameplay.MoonGame Game => UnityEngine.Object.FindFirstObjectByType<MissionMoon.Gameplay.MoonGame>();
+
+        public static string NewFolder()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "mission-moon-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(data);
+            return data;
+        }
+
+        // A save the game itself would write: where the player stands and faces, what the bag and storage hold.
+        public static string Saved(float x, float z, float yaw, Action<MissionMoon.Gameplay.MoonSave> edit = null)
+        {
+            string data = NewFolder();
+            var save = new MissionMoon.Gameplay.MoonSave { playerPosition = new Vector3(x, 0f, z), playerRotation = Quaternion.Euler(0f, yaw, 0f), oxygen = 120f, tutorialDone = true, tutorialStep = 6 };
+            edit?.Invoke(save);
+            File.WriteAllText(Path.Combine(data, "MissionMoon_Gameplay_v1.json"), JsonUtility.ToJson(save, true));
+            return data;
+        }
 
         public void Dispose()
         {
