@@ -15,7 +15,7 @@ namespace MissionMoon.Tests
         public readonly string Data;
         readonly bool ownsData;
 
-        public Session(string scene, string data = null, bool keepData = false)
+        public Session(string scene, string data = null, bool keepData = false, RuntimePlatform platform = RuntimePlatform.LinuxPlayer, Action ready = null)
         {
             ownsData = !keepData;
             Data = data ?? Path.Combine(Path.GetTempPath(), "mission-moon-" + Guid.NewGuid().ToString("N"));
@@ -23,7 +23,9 @@ namespace MissionMoon.Tests
             Host.Reset(Data);
             Scenes.IntroDetail = IntroCutscene.DetailLevel.Low;
             Scenes.Register();
+            Host.Platform = platform;
             Host.Start(scene);
+            ready?.Invoke();
             Host.Frame();
         }
 
