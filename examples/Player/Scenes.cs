@@ -346,7 +346,7 @@ public static class Scenes
         terrainObject.AddComponent<Terrain>().terrainData = new TerrainData { heightmapResolution = 257, size = new Vector3(2560f, 300f, 2560f) };
         var cameraObject = Root("Fly Camera", typeof(Camera));
         cameraObject.tag = "MainCamera";
-        cameraObject.transform.SetPositionAndRotation(new Vector3(1280f, 120f, 1280f), Quaternion.Euler(20f, 0f, 0f));
+        cameraObject.transform.SetPositionAndRotation(new Vector3(1280f, 150f, 1280f), Quaternion.Euler(10f, 0f, 0f));
         cameraObject.AddComponent<LunarFlyCamera>();
         terrainObject.SetActive(true);
         cameraObject.SetActive(true);
