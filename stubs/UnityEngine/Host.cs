@@ -71,7 +71,7 @@ namespace UnityEngine
             Time.BeginFrame();
             for (int pass = 0; pass < 8; pass++)
             {
-                var pending = Live(null).Where(c => !c.started).ToList();
+                var pending = Live(c => !c.started);
                 if (pending.Count == 0) break;
                 foreach (var c in pending)
                 {
@@ -120,15 +120,15 @@ namespace UnityEngine
             return !c.destroyed && c.awoken && c.go.activeInHierarchy && (!(c is Behaviour b) || b.enabled);
         }
 
-        static IEnumerable<Component> Live(string message)
+        // Running components that pass the filter, in execution order.
+        static List<Component> Live(Func<Component, bool> which)
         {
-            return components.Where(c => Running(c) && (message == null || Method(c.GetType(), message) != null))
-                .OrderBy(c => c.order).ThenBy(c => c.serial).ToList();
+            return components.Where(c => Running(c) && which(c)).OrderBy(c => c.order).ThenBy(c => c.serial).ToList();
         }
 
         static void Dispatch(string message)
         {
-            foreach (var c in Live(message)) if (c.started && Running(c)) Invoke(c, message);
+            foreach (var c in Live(c => Method(c.GetType(), message) != null)) if (c.started && Running(c)) Invoke(c, message);
         }
 
         internal static MethodInfo Method(Type type, string name)
@@ -146,13 +146,6 @@ namespace UnityEngine
             if (m == null) return null;
             try { return m.Invoke(c, m.GetParameters().Length == 0 ? null : args); }
             catch (TargetInvocationException e) { Debug.LogError(e.InnerException); return null; }
-        }
-
-        internal static void Send(Component c, string message) { Invoke(c, message); }
-
-        public static void SendToAll(string message, params object[] args)
-        {
-            foreach (var c in Live(message)) Invoke(c, message, args);
         }
 
         internal static void Added(Component c)

@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum Space { World, Self }
 
     public class Object
     {
@@ -42,8 +41,6 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.keep = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null, false); }
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             return Host.Instantiate(original, parent, t => t.SetParent(parent, worldPositionStays));
@@ -69,11 +66,8 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
 
-        public GameObject(string name, params Type[] types)
+        public GameObject(string name, params Type[] types) : this(name, Array.IndexOf(types, typeof(RectTransform)) >= 0)
         {
-            this.name = name;
-            Attach(Array.IndexOf(types, typeof(RectTransform)) >= 0 ? new RectTransform() : new Transform());
-            Host.objects.Add(this);
             foreach (Type type in types)
                 if (type != typeof(Transform) && type != typeof(RectTransform))
                     AddComponent(type);
@@ -199,7 +193,7 @@ namespace UnityEngine
             {
                 if (isEnabled == value) return;
                 isEnabled = value;
-                if (go != null && go.activeInHierarchy && awoken) Host.Send(this, value ? "OnEnable" : "OnDisable");
+                if (go != null && go.activeInHierarchy && awoken) Host.Invoke(this, value ? "OnEnable" : "OnDisable");
             }
         }
 
@@ -249,8 +243,7 @@ namespace UnityEngine
         public Vector3 localPosition { get { return localPos; } set { localPos = value; } }
         public Quaternion localRotation { get { return localRot; } set { localRot = Quaternion.Normalize(value); } }
         public Vector3 localScale { get { return localScl; } set { localScl = value; } }
-        public Vector3 localEulerAngles { get { return localRot.eulerAngles; } set { localRot = Quaternion.Euler(value); } }
-        public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
+        public Transform parent => parentTransform;
         public Transform root { get { var t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) { return children[index]; }
@@ -287,28 +280,18 @@ namespace UnityEngine
             set { localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
         }
 
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
-        public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion q) { position = p; rotation = q; }
         public void Rotate(float x, float y, float z) { localRotation = localRot * Quaternion.Euler(x, y, z); }
-        public void Rotate(Vector3 euler, Space space = Space.Self)
-        {
-            if (space == Space.Self) Rotate(euler.x, euler.y, euler.z);
-            else rotation = Quaternion.Euler(euler) * rotation;
-        }
         public void LookAt(Vector3 target, Vector3 worldUp) { rotation = Quaternion.LookRotation(target - position, worldUp); }
-        public void LookAt(Vector3 target) { LookAt(target, Vector3.up); }
-
-        public void SetParent(Transform newParent) { SetParent(newParent, true); }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -335,7 +318,6 @@ namespace UnityEngine
             return null;
         }
 
-        public int GetSiblingIndex() { return parentTransform != null ? parentTransform.children.IndexOf(this) : 0; }
         public void SetAsFirstSibling() { SetSibling(0); }
         public void SetAsLastSibling() { SetSibling(int.MaxValue); }
 

@@ -48,7 +48,7 @@ namespace UnityEngine
             get
             {
                 var c = GetComponent<Collider>();
-                return c != null ? transform.TransformPoint(c.LocalCenter) : transform.position;
+                return c != null ? c.WorldCenter : transform.position;
             }
         }
 
@@ -115,7 +115,6 @@ namespace UnityEngine
         public PhysicsMaterial sharedMaterial;
         public Vector3 center;
 
-        internal Vector3 LocalCenter => center;
         internal Vector3 WorldCenter => transform.TransformPoint(center);
         internal abstract float Distance(Vector3 p);
         internal abstract Vector3 Lowest();

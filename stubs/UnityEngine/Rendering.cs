@@ -87,7 +87,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component
@@ -96,7 +95,6 @@ namespace UnityEngine
         public Material sharedMaterial;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         [NonSerialized] internal MaterialPropertyBlock block;
-        public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
         public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties?.Copy(); }
     }
 
@@ -106,7 +104,6 @@ namespace UnityEngine
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public void SetColor(string name, Color value) { values[name] = value; }
-        public Color GetColor(string name) { return values.TryGetValue(name, out var v) ? (Color)v : Color.clear; }
         internal MaterialPropertyBlock Copy() { var copy = new MaterialPropertyBlock(); foreach (var p in values) copy.values[p.Key] = p.Value; return copy; }
     }
 
@@ -145,7 +142,6 @@ namespace UnityEngine
         public void SetColor(string property, Color value) { values[property] = value; }
         public Color GetColor(string property) { return values.TryGetValue(property, out var v) ? (Color)v : Color.white; }
         public void SetFloat(string property, float value) { values[property] = value; }
-        public float GetFloat(string property) { return values.TryGetValue(property, out var v) ? (float)v : 0f; }
         public void SetVector(string property, Vector4 value) { values[property] = value; }
         public void SetTexture(string property, Texture value) { values[property] = value; }
         public Texture GetTexture(string property) { return values.TryGetValue(property, out var v) ? (Texture)v : null; }
@@ -186,8 +182,6 @@ namespace UnityEngine
         }
 
         public void SetPixels(Color[] colors) { pixels = (Color[])colors.Clone(); }
-        public Color[] GetPixels() { return (Color[])pixels.Clone(); }
-        public Color GetPixel(int x, int y) { return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -208,9 +202,7 @@ namespace UnityEngine
 
         public float aspect { get { return fixedAspect ?? (float)Screen.width / Screen.height; } set { fixedAspect = value; } }
 
-        public static Camera main => Host.FindAll<Camera>().FirstOrDefault(c => c.enabled && c.CompareTagged());
-
-        bool CompareTagged() { return gameObject.CompareTag("MainCamera"); }
+        public static Camera main => Host.FindAll<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.CompareTag("MainCamera"));
 
         // A ray from the near plane through the viewport point, from the camera's real pose.
         public Ray ViewportPointToRay(Vector3 viewport)
@@ -391,7 +383,6 @@ namespace UnityEngine
 
         internal static void BeginFrame() { Drawn.Clear(); color = Color.white; depth = 0; }
         public static void Label(Rect position, string text, GUIStyle style) { Drawn.Add(new GuiItem { text = text, rect = position, color = color, depth = depth }); }
-        public static void Label(Rect position, string text) { Label(position, text, skin.label); }
         public static void DrawTexture(Rect position, Texture image) { Drawn.Add(new GuiItem { texture = image, rect = position, color = color, depth = depth }); }
     }
 

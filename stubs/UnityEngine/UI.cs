@@ -143,14 +143,12 @@ namespace TMPro
         readonly HashSet<char> characters = new HashSet<char>();
         public Texture2D[] atlasTextures { get; private set; }
         public Material material { get; private set; }
-        public Font sourceFont { get; private set; }
 
         public static TMP_FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, UnityEngine.TextCore.LowLevel.GlyphRenderMode renderMode,
             int atlasWidth, int atlasHeight, AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic, bool enableMultiAtlasSupport = true)
         {
             return new TMP_FontAsset
             {
-                sourceFont = font,
                 atlasTextures = new[] { new Texture2D(atlasWidth, atlasHeight) },
                 material = new Material(Shader.Find("Sprites/Default"))
             };
