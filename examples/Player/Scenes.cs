@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using LunarTerrain256Kit;
 using MissionMoon;
 using MissionMoon.Gameplay;
@@ -129,20 +130,10 @@ public static class Scenes
         var field = fieldObject.AddComponent<MoonGravityField>();
 
         var player = Root("Player");
-        var body = player.AddComponent<Rigidbody>();
-        body.mass = 140f;
-        body.useGravity = false;
-        body.linearDamping = body.angularDamping = 0f;
-        body.constraints = RigidbodyConstraints.FreezeRotation;
-        body.interpolation = RigidbodyInterpolation.Interpolate;
-        body.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
-        var capsule = player.AddComponent<CapsuleCollider>();
-        capsule.direction = 1;
-        capsule.height = 1.9f;
-        capsule.radius = .32f;
-        capsule.center = new Vector3(0f, .95f, 0f);
-        player.AddComponent<MoonGravityBody>().gravityField = field;
-        player.AddComponent<MoonPlayerController>();
+        // The editor calls Reset when the component is added; the scene file keeps the body and capsule it set.
+        var controller = player.AddComponent<MoonPlayerController>();
+        typeof(MoonPlayerController).GetMethod("Reset", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, null);
+        player.GetComponent<MoonGravityBody>().gravityField = field;
         var eye = Child("Main Camera", player.transform, typeof(Camera), typeof(AudioListener));
         eye.tag = "MainCamera";
         eye.transform.localPosition = new Vector3(0f, 1.7f, 0f);
