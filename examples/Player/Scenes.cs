@@ -149,7 +149,6 @@ public static class Scenes
         Shape("Console", workbench.transform, MoonMeshShape.Shape.Rock, Vector3.one * 1.2f);
 
         var rocket = Interactable("Rocket", null, MoonInteraction.Rocket, new Vector3(0f, .65f, 0f), new Vector3(.4f, 1.3f, .4f));
-        rocket.gameObject.SetActive(false);
         rocket.displayName = "Ракета";
         rocket.transform.position = new Vector3(-9f, 0f, 0f);
         rocket.transform.localScale = Vector3.one * 5f;
@@ -203,7 +202,7 @@ public static class Scenes
 
     static MoonInteractable Interactable(string name, Transform parent, MoonInteraction kind, Vector3 center, Vector3 size)
     {
-        var go = Child(name, parent);
+        var go = parent == null ? Root(name) : Child(name, parent);
         var box = go.AddComponent<BoxCollider>();
         box.center = center;
         box.size = size;
