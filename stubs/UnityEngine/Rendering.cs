@@ -485,8 +485,3 @@ namespace UnityEngine.Rendering
         public static RenderPipelineAsset currentRenderPipeline => null;
     }
 }
-
-namespace UnityEngine.Audio
-{
-    public class AudioMixerGroup : Object { }
-}

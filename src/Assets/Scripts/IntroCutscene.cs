@@ -4,7 +4,6 @@ using UnityEngine.SceneManagement;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
-using UnityEngine.Audio;
 
 /// <summary>
 /// Mission Moon: вводный ролик игры «Миссия Луна».
@@ -799,7 +798,7 @@ public partial class IntroCutscene : MonoBehaviour
 
     void BuildSmokePool()
     {
-        smokeMaterial = GlowMat(UnityEngine.Color.white);
+        smokeMaterial = GlowMat(Color.white);
         Texture2D tex = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = "Soft radial smoke" };
         tex.wrapMode = TextureWrapMode.Clamp;
         Color[] pixels = new Color[64 * 64];
@@ -1270,8 +1269,7 @@ public partial class IntroCutscene : MonoBehaviour
             }
         }
 
-        Mesh mesh = new Mesh { name = "Revolved profile" };
-        mesh = OwnMesh(mesh);
+        Mesh mesh = OwnMesh(new Mesh { name = "Revolved profile" });
         mesh.vertices = verts;
         mesh.uv = uv;
         mesh.SetTriangles(tris, 0);
@@ -1294,8 +1292,7 @@ public partial class IntroCutscene : MonoBehaviour
             verts.AddRange(new[] { outer0, shoulder0, outer1, shoulder1, Vector3.up * height });
             tris.AddRange(new[] { index, index + 1, index + 2, index + 2, index + 1, index + 3, index + 1, index + 4, index + 3 });
         }
-        Mesh mesh = new Mesh { name = "Flat shaded hexagonal crystal" };
-        mesh = OwnMesh(mesh);
+        Mesh mesh = OwnMesh(new Mesh { name = "Flat shaded hexagonal crystal" });
         mesh.SetVertices(verts);
         mesh.SetTriangles(tris, 0);
         mesh.RecalculateNormals();
@@ -1315,8 +1312,7 @@ public partial class IntroCutscene : MonoBehaviour
         Vector3[] verts = new Vector3[face.Length];
         int[] tris = new int[face.Length];
         for (int i = 0; i < face.Length; i++) { verts[i] = src[face[i]]; tris[i] = i; }
-        Mesh m = new Mesh { name = "Swept fin" };
-        m = OwnMesh(m);
+        Mesh m = OwnMesh(new Mesh { name = "Swept fin" });
         m.vertices = verts;
         m.triangles = tris;
         m.RecalculateNormals();
@@ -1351,8 +1347,7 @@ public partial class IntroCutscene : MonoBehaviour
                     tris.AddRange(new[] { vIndex, vIndex + 1, next, vIndex + 1, next + 1, next });
                 }
             }
-        Mesh mesh = new Mesh { name = lunar ? "Cratered lunar sphere" : "Smooth sphere", indexFormat = IndexFormat.UInt32 };
-        mesh = OwnMesh(mesh);
+        Mesh mesh = OwnMesh(new Mesh { name = lunar ? "Cratered lunar sphere" : "Smooth sphere", indexFormat = IndexFormat.UInt32 });
         mesh.vertices = verts;
         mesh.uv = uv;
         mesh.SetTriangles(tris, 0);
@@ -1397,7 +1392,7 @@ public partial class IntroCutscene : MonoBehaviour
                                           darkness=UnityEngine.Random.Range(.62f,.90f) });
 
         // The first 18 craters are large, the first 10 of them near the mining site;
-        // the rest are small. Every third large one (i % 4 == 0) gets bright rays.
+        // the rest are small. Every fourth large one (i % 4 == 0) gets bright rays.
         int fineCount = detail == DetailLevel.Low ? 140 : detail == DetailLevel.High ? 480 : 300;
         for (int i = 0; i < fineCount; i++)
         {
@@ -1463,9 +1458,9 @@ public partial class IntroCutscene : MonoBehaviour
 
     float LunarProtection(Vector3 direction)
     {
-        float fromRover = (direction - landDir).magnitude;
+        float fromLandingSite = (direction - landDir).magnitude;
         float fromCrystals = (direction - crystalDir).magnitude;
-        return Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.115f, .20f, Mathf.Min(fromRover, fromCrystals)));
+        return Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.115f, .20f, Mathf.Min(fromLandingSite, fromCrystals)));
     }
 
     void LunarSample(Vector3 direction, List<CraterData> bucket, bool fine,
@@ -1646,8 +1641,7 @@ public partial class IntroCutscene : MonoBehaviour
             foreach(Vector3 v in local){verts.Add(center+v*radius);colors.Add(color);}
             foreach(int t in octa)tris.Add(start+t);
         }
-        Mesh mesh = new Mesh { name="Stars - single mesh" };
-        mesh=OwnMesh(mesh);
+        Mesh mesh = OwnMesh(new Mesh { name="Stars - single mesh" });
         mesh.SetVertices(verts);
         mesh.SetColors(colors);
         mesh.SetTriangles(tris,0);
