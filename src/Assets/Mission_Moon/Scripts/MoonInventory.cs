@@ -6,7 +6,7 @@ namespace MissionMoon.Gameplay
     [Serializable]
     public sealed class MoonInventory
     {
-        public int[] amounts = new int[7];
+        public int[] amounts = new int[(int)MoonItem.Count];
 
         public int Count(MoonItem item) { return amounts[(int)item]; }
 
@@ -23,10 +23,10 @@ namespace MissionMoon.Gameplay
 
         public void Sanitize()
         {
-            if (amounts == null || amounts.Length != 7)
+            if (amounts == null || amounts.Length != (int)MoonItem.Count)
             {
                 int[] previous = amounts;
-                amounts = new int[7];
+                amounts = new int[(int)MoonItem.Count];
                 if (previous != null)
                     Array.Copy(previous, amounts, Math.Min(previous.Length, amounts.Length));
             }

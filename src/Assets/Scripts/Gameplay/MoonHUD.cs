@@ -92,7 +92,7 @@ namespace MissionMoon.Gameplay
             var save = game.State;
             var bag = new StringBuilder();
             var bank = new StringBuilder();
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < (int)MoonItem.Count; i++)
             {
                 var item = (MoonItem)i;
                 string label = MoonCatalog.Name(item);
@@ -114,7 +114,7 @@ namespace MissionMoon.Gameplay
             bool canUseCell = !game.InsideBase && save.bag.Count(MoonItem.OxygenCell) > 0 && save.oxygen < game.MaxOxygen - 1f;
             inventoryUseCellButton.interactable = canUseCell;
             workbenchUseCellButton.interactable = canUseCell;
-            for (int i = 0; i < recipeButtons.Length && i < 4; i++)
+            for (int i = 0; i < recipeButtons.Length && i < MoonCatalog.UpgradePanelCount; i++)
             {
                 var category = (UpgradeKind)i;
                 var recipe = MoonCatalog.NextRecipe(category, save.progress);

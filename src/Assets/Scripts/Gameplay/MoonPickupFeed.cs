@@ -51,7 +51,7 @@ namespace MissionMoon.Gameplay
 
         public void Show(MoonItem item, int received, int bagTotal)
         {
-            if (received <= 0 || item < 0 || (int)item >= 7) return;
+            if (received <= 0 || item < 0 || item >= MoonItem.Count) return;
             Prepare();
             if (!ready) return;
             if (active.Count >= maxRows) Retire(active.Count - 1);  // keep the newest pickup visible

@@ -249,7 +249,7 @@ namespace MissionMoon.Gameplay
 
         public void CraftCategory(int category)
         {
-            if (!initialized || category < 0 || category >= 4) return;
+            if (!initialized || category < 0 || category >= MoonCatalog.UpgradePanelCount) return;
             var recipe = MoonCatalog.NextRecipe((UpgradeKind)category, State.progress);
             if (recipe == null) return;
             Craft(Array.IndexOf(MoonCatalog.Recipes, recipe));
@@ -279,7 +279,7 @@ namespace MissionMoon.Gameplay
         {
             if (!WorkbenchOpen || !NearWorkbench) { Notify("Открой верстак клавишей E.", 3f); return; }
             int moved = 0;
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < (int)MoonItem.Count; i++)
             {
                 if (i == (int)MoonItem.OxygenCell) continue;
                 int amount = Mathf.Min(State.bag.amounts[i], 9999 - State.bank.amounts[i]);
@@ -421,7 +421,7 @@ namespace MissionMoon.Gameplay
         {
             MoonInventory cargo = target.loot.inventory;
             int moved = 0;
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < (int)MoonItem.Count; i++)
             {
                 var item = (MoonItem)i;
                 int byWeight = Mathf.FloorToInt(Mathf.Max(0f, Capacity - State.bag.Weight + .001f) / MoonCatalog.Weight(item));
