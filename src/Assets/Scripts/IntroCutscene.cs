@@ -46,9 +46,9 @@ public partial class IntroCutscene : MonoBehaviour
     public bool enableNarration = true;
     [Range(0f, 1f)] public float narrationVolume = 0.9f;
     [Tooltip("Optional overrides in subtitle order. Empty slots load Resources/MissionMoonVoice/01...13 automatically.")]
-    public AudioClip[] narrationClips = new AudioClip[13];
+    public AudioClip[] narrationClips = new AudioClip[NarrationLines.Length];
     AudioSource narrationSource;
-    readonly AudioClip[] loadedNarration = new AudioClip[13];
+    readonly AudioClip[] loadedNarration = new AudioClip[NarrationLines.Length];
     static readonly string[] NarrationLines = new[] {
         "2187 год.",
         "Ещё недавно всё было спокойно.",
@@ -1406,7 +1406,7 @@ public partial class IntroCutscene : MonoBehaviour
             craters.Add(new CraterData{
                 dir=center, tangent=tangent, bitangent=Vector3.Cross(center,tangent),
                 radius=angular, depth=angular * UnityEngine.Random.Range(.075f,.13f),
-                age=UnityEngine.Random.value, phase=UnityEngine.Random.Range(0,6.2831855f),
+                age=UnityEngine.Random.value, phase=UnityEngine.Random.Range(0,Mathf.PI*2f),
                 rays=i < 18 && i % 4 == 0
             });
         }
