@@ -246,8 +246,8 @@ public static class Scenes
         var inventory = Panel("inventoryPanel", canvas, new Vector2(1400f, 900f), out var inventoryWindow);
         hud.inventoryPanel = inventory;
         hud.inventoryStatusText = Text("inventoryStatusText", inventoryWindow);
-        hud.inventoryItemLabels = new TMP_Text[7];
-        for (int i = 0; i < 7; i++) hud.inventoryItemLabels[i] = Text("inventoryItemLabel" + i, inventoryWindow);
+        hud.inventoryItemLabels = new TMP_Text[(int)MoonItem.Count];
+        for (int i = 0; i < (int)MoonItem.Count; i++) hud.inventoryItemLabels[i] = Text("inventoryItemLabel" + i, inventoryWindow);
         hud.trackButtons = new Button[6];
         hud.trackLabels = new TMP_Text[6];
         for (int i = 0; i < 6; i++) hud.trackButtons[i] = Button("trackButton" + i, inventoryWindow, "Отслеживать", out hud.trackLabels[i], "trackLabel" + i);
@@ -261,9 +261,9 @@ public static class Scenes
         hud.storageText = Text("storageText", workbenchWindow);
         hud.equipmentText = Text("equipmentText", workbenchWindow);
         hud.workbenchStatusText = Text("workbenchStatusText", workbenchWindow);
-        hud.recipeButtons = new Button[4];
-        hud.recipeLabels = new TMP_Text[4];
-        for (int i = 0; i < 4; i++) hud.recipeButtons[i] = Button("recipeButton" + i, workbenchWindow, "", out hud.recipeLabels[i], "recipeLabel" + i);
+        hud.recipeButtons = new Button[MoonCatalog.UpgradePanelCount];
+        hud.recipeLabels = new TMP_Text[MoonCatalog.UpgradePanelCount];
+        for (int i = 0; i < MoonCatalog.UpgradePanelCount; i++) hud.recipeButtons[i] = Button("recipeButton" + i, workbenchWindow, "", out hud.recipeLabels[i], "recipeLabel" + i);
         hud.depositButton = Button("depositButton", workbenchWindow, "Сложить в хранилище", out _);
         hud.takeCellButton = Button("takeCellButton", workbenchWindow, "Взять баллон", out _);
         hud.workbenchUseCellButton = Button("workbenchUseCellButton", workbenchWindow, "Использовать баллон · R", out _);
